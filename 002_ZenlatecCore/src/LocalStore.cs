@@ -20,6 +20,7 @@ public sealed class LocalStore
         Scalar("pragma journal_mode=wal");
         Exec("create table if not exists users(username text primary key,salt blob not null,hash blob not null);create table if not exists meta(key text primary key,value text not null);"+
             "create table if not exists records(id text primary key,module text not null,data text not null,deleted integer not null,local_revision integer not null,server_version integer not null,synced_revision integer not null,updated_at text not null,seq integer not null,event_id text not null);"+
+            "create table if not exists conflicts(record_id text primary key,module text not null,remote_json text not null);create table if not exists errors(record_id text primary key,message text not null);create table if not exists audit(time text not null,record_id text not null,decision text not null);"+
             "insert or ignore into meta values('device_id',$id)",("$id",Guid.NewGuid().ToString()));
     }
 
@@ -78,6 +79,63 @@ public sealed class LocalStore
         target.Open();c.BackupDatabase(target);
     }
 
+    public List<SyncConflict> Conflicts()
+    {
+        using var c=Open();using var r=Command(c,"select record_id,module,remote_json from conflicts order by rowid").ExecuteReader();var list=new List<SyncConflict>();
+        while(r.Read())list.Add(new(r.GetString(0),r.GetString(1),r.GetString(2)));
+        return list;
+    }
+
+    public Dictionary<string,string> Errors()
+    {
+        using var c=Open();using var r=Command(c,"select record_id,message from errors order by rowid").ExecuteReader();var errors=new Dictionary<string,string>();
+        while(r.Read())errors[r.GetString(0)]=r.GetString(1);
+        return errors;
+    }
+
+    /// <summary>
+    /// Clears the record's error; the next run pushes it again as a new event, since the server
+    /// answers a repeated event with its first reply.
+    /// </summary>
+    public void Retry(string id)=>Exec("delete from errors where record_id=$id;update records set event_id=$e where id=$id",("$id",id),("$e",Guid.NewGuid().ToString()));
+
+    /// <summary>
+    /// Keeping the local version leaves it pending over the server's version, so that the next push
+    /// is accepted; using the server's version replaces the local one. Either way the decision is
+    /// written to the audit log.
+    /// </summary>
+    public void Resolve(string id,bool keepLocal)
+    {
+        var remote=Json.Read<RemoteRecord>(Conflicts().Single(x=>x.RecordId==id).RemoteJson);
+        if(keepLocal)Exec("update records set server_version=$v,event_id=$e where id=$id",("$id",id),("$v",remote.Version),("$e",Guid.NewGuid().ToString()));else Apply(remote,true);
+        Exec("delete from conflicts where record_id=$id;insert into audit values($now,$id,$decision)",("$id",id),("$now",DateTime.UtcNow.ToString("o")),("$decision",keepLocal?"kept local version":"used server version"));
+    }
+
+    /// <summary>
+    /// Pending records without an open conflict or error, oldest change first.
+    /// </summary>
+    internal List<Change> PendingChanges()
+    {
+        using var c=Open();using var r=Command(c,"select event_id,id,module,data,deleted,local_revision,server_version from records where local_revision>synced_revision and id not in (select record_id from conflicts) and id not in (select record_id from errors) order by seq").ExecuteReader();var list=new List<Change>();
+        while(r.Read())list.Add(new(r.GetString(0),r.GetString(1),r.GetString(2),Json.Read<Dictionary<string,string>>(r.GetString(3)),r.GetBoolean(4),r.GetInt32(5),r.GetInt32(6)));
+        return list;
+    }
+
+    /// <summary>
+    /// An edit made while the push was under way stays pending.
+    /// </summary>
+    internal void Accepted(string id,int localRevision,int version)=>Exec("update records set server_version=$v,synced_revision=max(synced_revision,$r) where id=$id",("$id",id),("$r",localRevision),("$v",version));
+    internal void Conflict(RemoteRecord remote)=>Exec("insert into conflicts values($id,$m,$j) on conflict(record_id) do update set remote_json=excluded.remote_json",("$id",remote.Id),("$m",remote.Module),("$j",Json.Write(remote)));
+    internal void Rejected(string id,string message)=>Exec("insert into errors values($id,$msg) on conflict(record_id) do update set message=excluded.message",("$id",id),("$msg",message));
+
+    /// <summary>
+    /// Writes the server's record with nothing pending. Unless forced, a local record that became
+    /// pending meanwhile is left alone.
+    /// </summary>
+    internal void Apply(RemoteRecord remote,bool force)=>
+        Exec($"insert into records({Columns},seq,event_id) values($id,$m,$d,$del,0,$v,0,$now,(select coalesce(max(seq),0)+1 from records),$e) on conflict(id) do update set data=excluded.data,deleted=excluded.deleted,server_version=excluded.server_version,synced_revision=local_revision,updated_at=excluded.updated_at,seq=excluded.seq where $force or local_revision=synced_revision",
+            ("$id",remote.Id),("$m",remote.Module),("$d",Json.Write(remote.Data)),("$del",remote.Deleted),("$v",remote.Version),("$now",DateTime.UtcNow.ToString("o")),("$e",Guid.NewGuid().ToString()),("$force",force));
+
     private List<SchoolRecord> Records(string where,params (string,object?)[] args)
     {
         using var c=Open();using var r=Command(c,$"select {Columns} from records {where}",args).ExecuteReader();var list=new List<SchoolRecord>();
@@ -95,3 +153,4 @@ public sealed class LocalStore
     private void Exec(string sql,params (string,object?)[] args){using var c=Open();using var t=c.BeginTransaction();using var command=Command(c,sql,args);command.Transaction=t;command.ExecuteNonQuery();t.Commit();}
     private object? Scalar(string sql,params (string,object?)[] args){using var c=Open();using var command=Command(c,sql,args);return command.ExecuteScalar();}
 }
+public record SyncConflict(string RecordId,string Module,string RemoteJson);
