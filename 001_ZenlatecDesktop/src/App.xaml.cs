@@ -29,7 +29,7 @@ internal static class DemoData
     {
         // Seeding runs once: if any user exists the demo database is left untouched on later
         // starts.
-        if(store.HasUser)return;
+        if(store.HasUsers)return;
         // The administrator password is a fresh random GUID plus a suffix, so the demo account
         // cannot be signed into.
         store.CreateAdministrator("demo",System.Guid.NewGuid().ToString()+"Aa!","Zenlatec Demonstration School · SAMPLE DATA");
@@ -50,7 +50,19 @@ internal static class DemoData
 public class FormWindow : Window
 { protected readonly System.Windows.Controls.StackPanel Body=new(){Margin=new System.Windows.Thickness(30)};
  public FormWindow(string title,double width=550){Title=title;Width=width;SizeToContent=System.Windows.SizeToContent.Height;MaxHeight=850;WindowStartupLocation=System.Windows.WindowStartupLocation.CenterScreen;Content=new System.Windows.Controls.ScrollViewer{Content=Body,VerticalScrollBarVisibility=System.Windows.Controls.ScrollBarVisibility.Auto};Body.Children.Add(new System.Windows.Controls.TextBlock{Text=title,FontSize=25,FontWeight=System.Windows.FontWeights.SemiBold,Margin=new System.Windows.Thickness(0,0,0,22)});}
- public T Field<T>(string label,T input) where T:System.Windows.FrameworkElement{Body.Children.Add(new System.Windows.Controls.TextBlock{Text=label,Foreground=System.Windows.Media.Brushes.SlateGray,Margin=new System.Windows.Thickness(0,10,0,6)});Body.Children.Add(input);return input;}
+ /// <summary>
+ /// The form with a subtitle under the title; a height, when given, replaces sizing to the content.
+ /// </summary>
+ public FormWindow(string title,string subtitle,double width=550,double height=double.NaN):this(title,width){Body.Children.Add(new System.Windows.Controls.TextBlock{Text=subtitle,Foreground=System.Windows.Media.Brushes.SlateGray,Margin=new System.Windows.Thickness(0,-14,0,22)});if(!double.IsNaN(height)){SizeToContent=System.Windows.SizeToContent.Manual;Height=height;}}
+ /// <summary>
+ /// Adds the labelled input to Body. Labeled() returns the same pair in a panel of its own, for windows that place it themselves.
+ /// </summary>
+ public T Field<T>(string label,T input) where T:System.Windows.FrameworkElement{Body.Children.Add(Labeled(label,input));return input;}
+ public System.Windows.Controls.StackPanel Labeled(string label,System.Windows.UIElement input)=>new(){Children={new System.Windows.Controls.TextBlock{Text=label,Foreground=System.Windows.Media.Brushes.SlateGray,Margin=new System.Windows.Thickness(0,10,0,6)},input}};
+ /// <summary>
+ /// A white rounded card around the element, like the main window's cards.
+ /// </summary>
+ public System.Windows.Controls.Border Card(System.Windows.UIElement child,double width=double.NaN)=>new(){Child=child,Width=width,Background=System.Windows.Media.Brushes.White,CornerRadius=new System.Windows.CornerRadius(10),Padding=new System.Windows.Thickness(24),Margin=new System.Windows.Thickness(8),BorderBrush=new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(229,235,244)),BorderThickness=new System.Windows.Thickness(1)};
  /// <summary>
  /// Any exception from the action is shown to the user instead of escaping the click handler.
  /// </summary>

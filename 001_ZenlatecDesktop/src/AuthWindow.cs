@@ -12,7 +12,7 @@ public sealed class AuthWindow : FormWindow
         // window, so reopening it resets the lockout.
         var setup=!store.HasUsers; int attempts=0; DateTime lockedUntil=DateTime.MinValue;
         var username=new TextBox{Text=setup?"administrator":""}; var school=new TextBox{Text=setup?"Offline School":""}; var password=new PasswordBox(); var confirm=new PasswordBox(); var feedback=new TextBlock{Foreground=System.Windows.Media.Brushes.Red, TextWrapping=TextWrapping.Wrap};
-        Body.Children.Add(Card(new StackPanel{Children={new TextBlock{Text=setup?"Create first administrator":"Sign in",FontSize=31,FontWeight=FontWeights.Bold,Margin=new Thickness(0,0,0,18)},Field("Username",username),setup?Field("School name",school):new UIElement(),Field("Password",password),setup?Field("Confirm password",confirm):new UIElement(),feedback}}));
+        Body.Children.Add(Card(new StackPanel{Children={new TextBlock{Text=setup?"Create first administrator":"Sign in",FontSize=31,FontWeight=FontWeights.Bold,Margin=new Thickness(0,0,0,18)},Labeled("Username",username),setup?Labeled("School name",school):new UIElement(),Labeled("Password",password),setup?Labeled("Confirm password",confirm):new UIElement(),feedback}}));
         var save=new Button{Content=setup?"Create secure account":"Sign in",Style=(Style)Application.Current.Resources["Primary"],Margin=new Thickness(0,8,0,0),IsDefault=true};
         // Checked before anything else, so even a correct password is refused during the 30-second
         // lockout.
