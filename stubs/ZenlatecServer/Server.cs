@@ -1,10 +1,13 @@
 // Stand-in for the Zenlatec server, which can't be had here. It holds the synchronized records in
 // memory and serves the sync protocol at /changes to callers with the device secret it was started
 // with, over HTTPS (a self-signed certificate for localhost and 127.0.0.1) or plain HTTP, as its
-// --urls say.
+// --urls say. Started with --release and --release-version, it is also a release feed: a manifest
+// signed with the stand-in release key at /release/manifest.json and the zip at /release/release.zip.
+using System.IO.Compression;
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Text;
 using Zenlatec.Core;
 
 namespace Zenlatec.Stubs;
@@ -50,7 +53,26 @@ public static class Server
         app.MapGet("/changes",(long after)=>{
             lock(gate){var page=log.Skip((int)after).Take(PageSize).ToArray();return Results.Content(Json.Write(new PullReply(page,after+page.Length)),"application/json");}
         });
+        if(builder.Configuration["release"] is {} release)
+        {
+            // A folder is zipped once at start; the hash and size come from the bytes served.
+            var version=builder.Configuration["release-version"]??throw new ArgumentException("Give --release-version with --release.");
+            byte[] zip;if(Directory.Exists(release)){using var memory=new MemoryStream();ZipFile.CreateFromDirectory(release,memory);zip=memory.ToArray();}else zip=File.ReadAllBytes(release);
+            var key=File.ReadAllText(Path.Combine(AppContext.BaseDirectory,"release-private.pem"));
+            app.MapGet("/release/manifest.json",(HttpRequest request)=>Results.Content(SignedManifest(key,new(version,$"https://{request.Host}/release/release.zip",Convert.ToHexString(SHA256.HashData(zip)),zip.Length,1,builder.Configuration["release-notes"]??$"Release {version}")),"application/json"));
+            app.MapGet("/release/release.zip",()=>Results.Bytes(zip,"application/zip"));
+        }
         return app;
+    }
+
+    /// <summary>
+    /// The envelope that Updates.Verify reads: the manifest's JSON and its RSA-SHA256 PKCS#1
+    /// signature, both base64.
+    /// </summary>
+    public static string SignedManifest(string privateKeyPem,ReleaseManifest manifest)
+    {
+        var payload=Encoding.UTF8.GetBytes(Json.Write(manifest));using var rsa=RSA.Create();rsa.ImportFromPem(privateKeyPem);
+        return Json.Write(new SignedRelease(Convert.ToBase64String(payload),Convert.ToBase64String(rsa.SignData(payload,HashAlgorithmName.SHA256,RSASignaturePadding.Pkcs1))));
     }
 
     /// <summary>
