@@ -41,11 +41,7 @@ public sealed class LocalStore
         Exec("insert into users values($u,$s,$h);insert into meta values('school',$school) on conflict(key) do update set value=excluded.value",("$u",username.Trim()),("$s",salt),("$h",Hash(password,salt)),("$school",schoolName.Trim()));
     }
 
-    public bool Login(string username,string password)
-    {
-        using var c=Open();using var r=Command(c,"select salt,hash from users where username=$u",("$u",username.Trim())).ExecuteReader();
-        return r.Read()&&CryptographicOperations.FixedTimeEquals(Hash(password,(byte[])r[0]),(byte[])r[1]);
-    }
+    public bool Login(string username,string password)=>Query("select salt,hash from users where username=$u",r=>(Salt:(byte[])r[0],Hash:(byte[])r[1]),("$u",username.Trim())).Any(x=>CryptographicOperations.FixedTimeEquals(Hash(password,x.Salt),x.Hash));
 
     private static byte[] Hash(string password,byte[] salt)=>Rfc2898DeriveBytes.Pbkdf2(password,salt,210000,HashAlgorithmName.SHA512,64);
 
@@ -79,19 +75,8 @@ public sealed class LocalStore
         target.Open();c.BackupDatabase(target);
     }
 
-    public List<SyncConflict> Conflicts()
-    {
-        using var c=Open();using var r=Command(c,"select record_id,module,remote_json from conflicts order by rowid").ExecuteReader();var list=new List<SyncConflict>();
-        while(r.Read())list.Add(new(r.GetString(0),r.GetString(1),r.GetString(2)));
-        return list;
-    }
-
-    public Dictionary<string,string> Errors()
-    {
-        using var c=Open();using var r=Command(c,"select record_id,message from errors order by rowid").ExecuteReader();var errors=new Dictionary<string,string>();
-        while(r.Read())errors[r.GetString(0)]=r.GetString(1);
-        return errors;
-    }
+    public List<SyncConflict> Conflicts()=>Query("select record_id,module,remote_json from conflicts order by rowid",r=>new SyncConflict(r.GetString(0),r.GetString(1),r.GetString(2)));
+    public Dictionary<string,string> Errors()=>Query("select record_id,message from errors order by rowid",r=>(Id:r.GetString(0),Message:r.GetString(1))).ToDictionary(x=>x.Id,x=>x.Message);
 
     /// <summary>
     /// Clears the record's error; the next run pushes it again as a new event, since the server
@@ -114,12 +99,8 @@ public sealed class LocalStore
     /// <summary>
     /// Pending records without an open conflict or error, oldest change first.
     /// </summary>
-    internal List<Change> PendingChanges()
-    {
-        using var c=Open();using var r=Command(c,"select event_id,id,module,data,deleted,local_revision,server_version from records where local_revision>synced_revision and id not in (select record_id from conflicts) and id not in (select record_id from errors) order by seq").ExecuteReader();var list=new List<Change>();
-        while(r.Read())list.Add(new(r.GetString(0),r.GetString(1),r.GetString(2),Json.Read<Dictionary<string,string>>(r.GetString(3)),r.GetBoolean(4),r.GetInt32(5),r.GetInt32(6)));
-        return list;
-    }
+    internal List<Change> PendingChanges()=>Query("select event_id,id,module,data,deleted,local_revision,server_version from records where local_revision>synced_revision and id not in (select record_id from conflicts) and id not in (select record_id from errors) order by seq",
+        r=>new Change(r.GetString(0),r.GetString(1),r.GetString(2),Json.Read<Dictionary<string,string>>(r.GetString(3)),r.GetBoolean(4),r.GetInt32(5),r.GetInt32(6)));
 
     /// <summary>
     /// An edit made while the push was under way stays pending.
@@ -136,10 +117,13 @@ public sealed class LocalStore
         Exec($"insert into records({Columns},seq,event_id) values($id,$m,$d,$del,0,$v,0,$now,(select coalesce(max(seq),0)+1 from records),$e) on conflict(id) do update set data=excluded.data,deleted=excluded.deleted,server_version=excluded.server_version,synced_revision=local_revision,updated_at=excluded.updated_at,seq=excluded.seq where $force or local_revision=synced_revision",
             ("$id",remote.Id),("$m",remote.Module),("$d",Json.Write(remote.Data)),("$del",remote.Deleted),("$v",remote.Version),("$now",DateTime.UtcNow.ToString("o")),("$e",Guid.NewGuid().ToString()),("$force",force));
 
-    private List<SchoolRecord> Records(string where,params (string,object?)[] args)
+    private List<SchoolRecord> Records(string where,params (string,object?)[] args)=>Query($"select {Columns} from records {where}",
+        r=>new SchoolRecord(r.GetString(0),r.GetString(1),Json.Read<Dictionary<string,string>>(r.GetString(2)),r.GetBoolean(3),r.GetInt32(4),r.GetInt32(5),r.GetInt32(6),r.GetString(7)),args);
+
+    private List<T> Query<T>(string sql,Func<SqliteDataReader,T> row,params (string,object?)[] args)
     {
-        using var c=Open();using var r=Command(c,$"select {Columns} from records {where}",args).ExecuteReader();var list=new List<SchoolRecord>();
-        while(r.Read())list.Add(new(r.GetString(0),r.GetString(1),Json.Read<Dictionary<string,string>>(r.GetString(2)),r.GetBoolean(3),r.GetInt32(4),r.GetInt32(5),r.GetInt32(6),r.GetString(7)));
+        using var c=Open();using var command=Command(c,sql,args);using var r=command.ExecuteReader();var list=new List<T>();
+        while(r.Read())list.Add(row(r));
         return list;
     }
 
