@@ -21,7 +21,7 @@ public static class Updates
     {
         var signed=Json.Read<SignedRelease>(envelope);
         var bytes=Convert.FromBase64String(signed.Payload);
-        using var rsa=RSA.Create();rsa.ImportFromPem((testPublicKey??PublicKey()).AsSpan());
+        using var rsa=RSA.Create();rsa.ImportFromPem(testPublicKey??PublicKey());
         if(!rsa.VerifyData(bytes,Convert.FromBase64String(signed.Signature),HashAlgorithmName.SHA256,RSASignaturePadding.Pkcs1))
             throw new CryptographicException("Release signature is not from Zenlatec.");
         var m=Json.Read<ReleaseManifest>(Encoding.UTF8.GetString(bytes));

@@ -10,7 +10,7 @@ public sealed class RecordWindow:FormWindow {
     /// <summary>
     /// An empty module description falls back to the generic subtitle.
     /// </summary>
-    public RecordWindow(LocalStore store,Module module,SchoolRecord? record=null):base(module.Title,module.Subtitle==""?$"Add a secure offline school record":module.Subtitle,1040,720){
+    public RecordWindow(LocalStore store,Module module,SchoolRecord? record=null):base(module.Title,module.Subtitle==""?"Add a secure offline school record":module.Subtitle,1040,720){
         var panel=new WrapPanel{Margin=new Thickness(8)};var controls=new Dictionary<string,FrameworkElement>();
         foreach(var field in module.Fields){
             // Unknown field types get a single-line text box; every input is prefilled from the
